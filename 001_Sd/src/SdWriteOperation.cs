@@ -2,7 +2,6 @@ using System;
 using AlgoFoundation;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.XmlTestPlan.TestPlan;
 using SdPhy;
 using ViperExceptions;
 

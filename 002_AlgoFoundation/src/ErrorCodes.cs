@@ -67,6 +67,28 @@ namespace AlgoFoundation
         [Description("Dut failed continuity")]
         DutContinuityFailed = 100,
         [Description("A defined pin in the driver was not found")]
-        ContinuityPinNotFound = 101
+        ContinuityPinNotFound = 101,
+        [Description("Error while writing to the SD card")]
+        SdWriteError = 0x00000015,
+        [Description("SD card is not responding - Timed out")]
+        SdTimeout = 0x00000016,
+        [Description("Error while reading from the SD card")]
+        SdReadError = 0x00000017,
+        [Description("SD card answered with an illegal command response")]
+        SdResponseIllegalCommand = 0x00000018,
+        [Description("CMD or DATA line not low after the voltage switch")]
+        CmdOrDataLineNotLow = 0x00000019,
+        [Description("Operation failed")]
+        OperationFailed = 0x0000001a,
+        [Description("Programmer API call failed")]
+        ApiFail = 0x0000001b,
+        [Description("Seek to the data range failed")]
+        SeekFailure = 0x0000001c,
+        [Description("Driver failed to initialize the device")]
+        DriverInitializeError = 0x0000001d,
+        [Description("Buffer size exceeded")]
+        BufferSizeExceeded = 0x0000001e,
+        [Description("Invalid memory region")]
+        InvalidRegion = 0x0000001f
     }
 }

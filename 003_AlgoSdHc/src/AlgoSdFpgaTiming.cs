@@ -1,8 +1,8 @@
 using System;
 
 using System.Collections.ObjectModel;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using Sd;
 using SdPhy;
 
@@ -15,7 +15,7 @@ namespace AlgoSdHc
     [Serializable]
     public class AlgoSdFpgaTiming : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         SdPhy.ISdApi _api;
 
         Sd.SdParameters _parms;

@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 using ViperExceptions;
 using AlgoFoundation;
 using Sd;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Logger;
 using Newtonsoft.Json;
 using SdPhy;
 
@@ -19,7 +19,7 @@ namespace AlgoSdHc
     [Serializable]
     public class SdHcBlankCheckOperation : IRepeatDataV3, ISliceOperationV3, ISliceOperation, IOperation, IRepeatData
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Set between BeginRange and EndRange. A failure in BeginWrite or EndWrite clears it, so

@@ -423,7 +423,7 @@ namespace AlgoSdHc
             ClockSpeed = SdClock.SdV11;
 
             PinResourceFilter = new string[] { "CLK", "CMD", "DATA0", "DATA1", "DATA2", "DATA3" };
-            JobBceProcessEnum = JobBceProcessSd.None;
+            JobBceProcessEnum = JobBceProcess.None;
             AlgoVersioning = new AlgoVersioning("eMMC_TB_V04", "1.8.3.9");
             AlgoPerformance = new AlgoPerformance();        // No predefined performance parameters
         }
@@ -525,7 +525,7 @@ namespace AlgoSdHc
         public override Queue<DriverOperation> ConstructOperationQueue(ExecutionFlowType type, Int32[] enabledRegions)
         {
             Queue<DriverOperation> queue = new Queue<DriverOperation>();
-            // Both job enums are compared as ints against the JobProcessSd and JobBceProcessSd
+            // Both job enums are compared as ints against the JobProcessSd and JobBceProcess
             // values.
             int job = Convert.ToInt32(JobProcessEnum);
             int jobBce = Convert.ToInt32(JobBceProcessEnum);
@@ -548,7 +548,7 @@ namespace AlgoSdHc
 
                 // Erase runs after the ID check and CID update, so a card that fails the ID check
                 // is never erased.
-                if (jobBce == (Convert.ToInt32(JobBceProcessSd.Erase)))     // 1
+                if (jobBce == (Convert.ToInt32(JobBceProcess.Erase)))     // 1
                 {
                     Console.WriteLine("  WDC ERASE Operation to the Queue: {0} ", EraseOperation.Name);
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation));   // Erase
