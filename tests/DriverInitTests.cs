@@ -25,7 +25,7 @@ namespace Tests
 
             var region = Assert.Single(driver.MemoryRegions);
             Assert.Equal(("User", 15522816L, 512L), (region.Name, region.SliceCount, region.SliceSizeBytes));
-            Assert.Equal(new[] { "Initialize - Signaling Voltage Switch", "Print CSD", "SD card ID check - CID", "CID update" },
+            Assert.Equal(new[] { "Initialize - Signaling Voltage Switch", "Initialize - Bus Speed Change", "Print CSD", "SD card ID check - CID", "CID update" },
                 driver.PreRegionOperations.Select(o => o.Name));
             Assert.Equal(new[] { "Program", "Read", "Verify" }, region.Operations.Select(o => o.Name));
             Assert.Equal(new[] { "Device Chip Erase" }, new[] { driver.EraseOperation.Name });

@@ -392,7 +392,7 @@ namespace AlgoSdHc
     {
         /// <summary>
         /// Init and ConstructOperationQueue must see the same value. Init adds the CID update at
-        /// index 3 only when it is set, and the queue reads index 3 only when it is set.
+        /// index 4 only when it is set, and the queue reads index 4 only when it is set.
         /// </summary>
         public Boolean EnableCidUpdate { get; set; }
 
@@ -430,9 +430,9 @@ namespace AlgoSdHc
 
         /// <summary>
         /// The order of the PreRegionOperations adds is relied on by index in
-        /// ConstructOperationQueue: 0 is init, 1 is print CSD, 2 is the ID check, and 3 is the CID
-        /// update when enabled. Reordering or inserting here changes which step each queue entry
-        /// runs.
+        /// ConstructOperationQueue: 0 is init, 1 is the bus start-up, 2 is print CSD, 3 is the ID
+        /// check, and 4 is the CID update when enabled. Reordering or inserting here changes which
+        /// step each queue entry runs.
         /// </summary>
         public override void Init()
         {
@@ -472,6 +472,7 @@ namespace AlgoSdHc
             };
 
             PreRegionOperations.Add(new SdInitOperation(SdApi, Parameters, false));
+            PreRegionOperations.Add(new SdBusSpeedChange(SdApi, Parameters));
             PreRegionOperations.Add(new AlgoSdPrintCsd(SdApi, Parameters));
             
             PreRegionOperations.Add(new SdHcIdCheckCid(SdApi, Parameters));
@@ -531,19 +532,20 @@ namespace AlgoSdHc
             int jobBce = Convert.ToInt32(JobBceProcessEnum);
 
             Console.WriteLine(" ***  ConstructOperationQueue - {0}  *** ", type);
-            // The program flow skips the CSD print at index 1.
+            // The program flow skips the CSD print at index 2.
             if (type == ExecutionFlowType.Program)
             {
                 Console.WriteLine("  *** Programming/Verify: WDC Operation to the Queue: {0} ", PreRegionOperations[0].Name);
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[0]));    // SD-HC Power Up!!
+                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[1]));    // Bus start-up
 
-                Console.WriteLine("  *** Programming/Verify: WDC Operation to the Queue: {0} ", PreRegionOperations[2].Name);
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[2]));    // ID Check
+                Console.WriteLine("  *** Programming/Verify: WDC Operation to the Queue: {0} ", PreRegionOperations[3].Name);
+                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[3]));    // ID Check
 
                 if (EnableCidUpdate)
                 {
-                    Console.WriteLine("  *** Programming/Verify: WDC Operation to the Queue: {0} ", PreRegionOperations[3].Name);
-                    queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[3]));    // CID Update
+                    Console.WriteLine("  *** Programming/Verify: WDC Operation to the Queue: {0} ", PreRegionOperations[4].Name);
+                    queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[4]));    // CID Update
                 }
 
                 // Erase runs after the ID check and CID update, so a card that fails the ID check
@@ -577,8 +579,9 @@ namespace AlgoSdHc
             if (type == ExecutionFlowType.Verify)
             {
                 queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[0]));    // SD-HC Power Up!!
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[1]));    // Print the CSD
-                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[2]));    // ID Check
+                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[1]));    // Bus start-up
+                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[2]));    // Print the CSD
+                queue.Enqueue(new DriverOperation(DriverOperationType.PreProgram, PreRegionOperations[3]));    // ID Check
 
                 // With null enabledRegions no Verify step is queued, while an empty array throws.
                 if (enabledRegions != null)
