@@ -18,15 +18,16 @@ using ViperExceptions;
 
 namespace Example
 {
+    /// <summary>Pages of the host's data for one slice operation call.</summary>
+    public class MultiSlice : IMultiSlice
+    {
+        public int NumberOfSlices { get; set; }
+        public long SliceOffset { get; set; }
+        public byte[] Data { get; set; }
+    }
+
     public static class Host
     {
-        private class MultiSlice : IMultiSlice
-        {
-            public int NumberOfSlices { get; set; }
-            public long SliceOffset { get; set; }
-            public byte[] Data { get; set; }
-        }
-
         private class RunFailed : Exception { }
 
         public static int Main(string[] args)
