@@ -109,13 +109,11 @@ namespace Example
                 program ? ExecutionFlowType.Program : ExecutionFlowType.Verify, new[] { 0 });
             if (queue == null)
             {
-                foreach (IRun operation in driver.PreRegionOperations)
-                    Execute(operation, operation.Run, output);
+                RunAll(driver.PreRegionOperations, output);
                 if (program)
                     RunRegions(driver, allRegions, true, data, card, output);
                 RunRegions(driver, allRegions, false, data, card, output);
-                foreach (IRun operation in driver.PostRegionOperations)
-                    Execute(operation, operation.Run, output);
+                RunAll(driver.PostRegionOperations, output);
                 return;
             }
 
@@ -149,9 +147,8 @@ namespace Example
 
         private static void Read(IDriverV3 driver, string imagePath, TextWriter output)
         {
-            foreach (IRun operation in driver.PreRegionOperations)
-                Execute(operation, operation.Run, output);
-            var data = new byte[Pad(File.ReadAllBytes(imagePath), driver).Length];
+            RunAll(driver.PreRegionOperations, output);
+            byte[] data = Pad(new byte[new FileInfo(imagePath).Length], driver);
             foreach (IMemoryRegion region in driver.MemoryRegions)
             {
                 foreach (IProduceDataV3 operation in region.Operations.OfType<IProduceDataV3>())
@@ -175,6 +172,12 @@ namespace Example
                 Array.Copy(slice.Data, 0, data, first * pageSize, slice.Data.Length);
             }
             operation.EndRange(new[] { data.Sum(b => (int)b) });
+        }
+
+        private static void RunAll(IEnumerable<IRun> operations, TextWriter output)
+        {
+            foreach (IRun operation in operations)
+                Execute(operation, operation.Run, output);
         }
 
         /// <summary>Runs an enabled operation and prints its line; a failure ends the run.</summary>
