@@ -47,6 +47,7 @@ namespace DataIO.Viper.DriverInterface.Driver
     [Serializable]
     public class DeviceManufacturer
     {
+        public DeviceManufacturer() { }
         public DeviceManufacturer(string name, string code, int id) { Name = name; Code = code; Id = id; }
         public string Name { get; set; }
         public string Code { get; set; }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Serialization;
 using DataIO.Viper.DriverInterface.Driver;
 using SdPhy;
 
@@ -26,6 +27,7 @@ namespace DataIO.Viper.Fpga
         private static readonly string[] SocketPins =
             { "CLK", "CMD", "DATA0", "DATA1", "DATA2", "DATA3", "DATA4", "DATA5", "DATA6", "DATA7", "VCC", "VIO" };
 
+        [XmlIgnore]
         public ISdApi SdApi { get; set; }
 
         public int DutId { get; set; }
@@ -36,6 +38,7 @@ namespace DataIO.Viper.Fpga
         /// <summary>Names of the socket's pins the design uses; null takes them all.</summary>
         public string[] PinResourceFilter { get; set; }
 
+        [XmlIgnore]
         public List<IPinResource> InterposerPinResources
         {
             get

@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Serialization;
 using AlgoSdHc;
 using DataIO.Viper.DriverInterface.Driver;
 using Sd;
@@ -32,6 +34,17 @@ namespace Tests
             Assert.Same(driver.Parameters, Assert.Single(SharedParameters(region, driver.PreRegionOperations.Append(driver.EraseOperation))));
             Assert.Equal(new uint[] { 180101, 180102 }, driver.AdapterIds);
             Assert.Equal(new[] { "A-1", "B-2" }, driver.PartNames);
+        }
+
+        [Fact]
+        public void SdCardDriverSettingsSaveAndLoadAsXml()
+        {
+            var serializer = new XmlSerializer(typeof(SdHcWesternDigital));
+            var text = new StringWriter();
+            serializer.Serialize(text, new SdHcWesternDigital { NumUserPages = 1024, JobBceProcessEnum = JobBceProcess.Erase });
+
+            var driver = (SdHcWesternDigital)serializer.Deserialize(new StringReader(text.ToString()));
+            Assert.Equal((1024L, (System.Enum)JobBceProcess.Erase, "SanDisk"), (driver.NumUserPages, driver.JobBceProcessEnum, driver.Manufacturer.Name));
         }
 
         [Fact]

@@ -55,6 +55,17 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData(SdClock.Mhz50, 0x80FFFFF1)]
+        [InlineData(SdClock.Mhz45Sdr50, 0x80FFFFF2)]
+        public void SdrClockSwitchesTheCardToItsAccessMode(SdClock clock, uint argument)
+        {
+            var probe = SdApiProbe.Over("sdsa08g");
+
+            new SdBusSpeedChange(probe.Api, new SdParameters { ClockSpeed = clock, DataMode = SdDataMode.Sdr }).Run();
+            Assert.Equal(new uint[] { 2, argument }, probe.Arguments(SdCommand.SwitchFunc));
+        }
+
+        [Theory]
         [InlineData(SdDataWidth.Eight, SdDataMode.SDR, 0x03B70200)]
         [InlineData(SdDataWidth.Eight, SdDataMode.DDR, 0x03B70600)]
         [InlineData(SdDataWidth.Bit4, SdDataMode.SDR, 0x03B70100)]

@@ -215,24 +215,31 @@ namespace Sd
         [XmlIgnore]
         public IRun PowerDown { get; set; }
 
+        [XmlIgnore]
         public IList<IRun> PreRegionOperationsSet2 { get; set; }
 
+        [XmlIgnore]
         public IList<IRun> PostRegionOperationsSet2 { get; set; }
 
+        [XmlIgnore]
         public IRun EraseOperation { get; set; }
 
+        [XmlElement(typeof(JobSecureProcess))]
         public Enum JobSecureProcessEnum { get; set; }
 
         [ProcessAttributes("Erase Selection:", "It will enable or disable the Erase operation", typeof(JobBceProcess))]
+        [XmlElement(typeof(JobBceProcess))]
         public Enum JobBceProcessEnum { get; set; }
 
         [ProcessAttributes("Job Process Selection:", "It will define the job type", typeof(JobProgVerifyProcess))]
+        [XmlElement(typeof(JobProgVerifyProcess))]
         public Enum JobProcessEnum { get; set; }
 
         /// <summary>
         /// Any cases where 2 nets need to be combined, customize this function
         ///  in the DriverInterface (this file).
         /// </summary>
+        [XmlIgnore]
         public List<IPinResource> ContinuityPins
         {
             get

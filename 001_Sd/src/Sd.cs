@@ -244,6 +244,7 @@ namespace Sd
             }
 
             _api.SendCommand(SdCommand.SwitchFunc, value, SdResponseType.R1b, false);
+            _api.WaitForCardNotBusy(_parms.BusyTimeoutMs);
         }
 
         private void GetCsd()

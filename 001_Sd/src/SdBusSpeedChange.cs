@@ -141,10 +141,10 @@ namespace Sd
                 switch (_parameters.ClockSpeed)
                 {
                     case SdClock.Mhz45Sdr50:
-                        setArgument = 0x80FFFFF1;
+                        setArgument = 0x80FFFFF2;
                         break;
                     case SdClock.Mhz50:
-                        setArgument = 0x80FFFFF2;
+                        setArgument = 0x80FFFFF1;
                         break;
                     case SdClock.Mhz180Sdr200:
                         setArgument = 0x80FFFFF3;

@@ -85,14 +85,13 @@ namespace Sd
                     break;
             } while (DateTime.Now <= endTime);
 
-            // When FpgaBit31Issue is set, the loop runs until timeout and the ready check is
-            // skipped. ResponseData is still read below and must not be null.
-            if (!FpgaBit31Issue)
-                if (responseAcmd.Status == SdResponseStatus.Timeout ||
-                    responseAcmd.ResponseData == null ||
-                    (responseAcmd.ResponseData[3] & 0x80) != 0x80)
-                    throw new ViperException(ErrorCodes.SdTimeout,
-                        String.Format("DUT{0}: ACMD41 - card timed out during initialize.",_parameters.DutId));
+            // When FpgaBit31Issue is set, the loop runs until timeout and only the ready bit check
+            // is skipped; a last response that timed out or holds no data still fails.
+            if (responseAcmd.Status == SdResponseStatus.Timeout ||
+                responseAcmd.ResponseData == null ||
+                (!FpgaBit31Issue && (responseAcmd.ResponseData[3] & 0x80) != 0x80))
+                throw new ViperException(ErrorCodes.SdTimeout,
+                    String.Format("DUT{0}: ACMD41 - card timed out during initialize.",_parameters.DutId));
 
             if ((responseAcmd.ResponseData[3] & 0x40) == 0x40)
             {

@@ -117,6 +117,11 @@ namespace Sd
             {
                 // end trans
                 var response = _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdResponseType.R1B, false);
+                if (response.Status != SdResponseStatus.Ok)
+                {
+                    throw new ViperException(ErrorCodes.SdWriteError,
+                        string.Format("DUT{0}: CMD12 - stop transmission failed at the end of the write range: {1}", _parameters.DutId, response.Status));
+                }
             }
         }
 
