@@ -149,7 +149,7 @@ namespace Tests
             driver.Init();
 
             var error = Assert.Throws<ViperException>(driver.EraseOperation.Run);
-            Assert.Equal((ErrorCodes.BufferSizeExceeded, "DUT2: Trim Erase Time out error."), (error.Code, error.Message));
+            Assert.Equal((ErrorCodes.SdTimeout, "DUT2: Trim Erase Time out error."), (error.Code, error.Message));
             Assert.Equal(new[] { 15522815u }, probe.Arguments(SdCommand.CMD33_EraseWrBlkEnd));
         }
     }

@@ -90,7 +90,7 @@ namespace Tests
 
             Assert.Equal(0, host.Run(Driver, "program"));
             Assert.Contains("{\"Version\":2,\"Cid\":\"CID(127-0):03-53-44-53-41-30-38-47-80-1A-2B-3C-4D-01-4C-59\","
-                            + "\"Csd\":\"CSD(127-0):67-00-40-0A-80-7F-37-3B-00-00-59-5B-32-00-0E-40\"}", host.Output);
+                            + "\"Csd\":\"CSD(127-0):40-0E-00-32-5B-59-00-00-3B-37-7F-80-0A-40-00-67\"}", host.Output);
         }
 
         [Fact]

@@ -113,9 +113,9 @@ namespace AlgoSdHc
                 //////////////////////////////////////////////////////////////////////////////
                 if (_api.WaitForCardNotBusy(_parms.EraseTimeoutMs))
                 { 
-                    // The error text calls this a timeout, raised on the result of
-                    // WaitForCardNotBusy with EraseTimeoutMs.
-                    throw new ViperException(ErrorCodes.BufferSizeExceeded, string.Format("DUT{0}: Trim Erase Time out error.", _parms.DutId));
+                    // WaitForCardNotBusy answers true when EraseTimeoutMs passed with the card
+                    // still busy.
+                    throw new ViperException(ErrorCodes.SdTimeout, string.Format("DUT{0}: Trim Erase Time out error.", _parms.DutId));
                 }
             }
         }
@@ -498,9 +498,8 @@ namespace AlgoSdHc
 
 
         /// <summary>
-        /// CID bytes are written from index 15 down, highest byte first. CSD bytes are written from
-        /// index 0 up, so the two strings use opposite byte orders. Both need Parameters.Cid and
-        /// Csd filled by a prior init.
+        /// CID and CSD bytes are written from index 15 down, highest byte first (bits 127-0). Both
+        /// need Parameters.Cid and Csd filled by a prior init.
         /// </summary>
         public override string CollectDeviceInfo()
         {
@@ -510,7 +509,7 @@ namespace AlgoSdHc
 
             string CsdString = "CSD(127-0):";
             for (Int32 i = 0; i < 16; i++)
-                CsdString += (i != 15) ? string.Format("{0:X2}-", Parameters.Csd[i]) : string.Format("{0:X2}", Parameters.Csd[i]);
+                CsdString += (i != 15) ? string.Format("{0:X2}-", Parameters.Csd[15 - i]) : string.Format("{0:X2}", Parameters.Csd[15 - i]);
 
             return (JsonConvert.SerializeObject(new { Version = 2, Cid = CidString, Csd = CsdString }));
         }
