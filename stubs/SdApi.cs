@@ -2,17 +2,17 @@
 // SimulatedSdApi.cs beside it is the card behind it.
 namespace SdPhy
 {
-    public enum SdResponseType { NoResponse, None = NoResponse, R1, R1b, R1B = R1b, R2, R3, R6, R7 }
+    public enum SdResponseType { NoResponse, R1, R1b, R2, R3, R6, R7 }
 
     public enum SdResponseStatus { Ok, Timeout, CrcError }
 
     public enum SdClock { Clock400, Mhz4, Sd1MHz, SdV11, Mhz45Sdr50, Mhz50, Clock52, ClockDs, Mhz180Sdr200 }
 
-    public enum SdDataMode { SDR, Sdr = SDR, DDR, SdSw }
+    public enum SdDataMode { SDR, DDR, SdSw }
 
     public enum SdDataWidth { Bit4 = 4, Eight = 8 }
 
-    public enum SdVoltage { V1_8, V3_3, Volt33 = V3_3, Voltage3_3V = V3_3 }
+    public enum SdVoltage { V1_8, V3_3 }
 
     /// <summary>Bits of a CMD18 / CMD25 status as byte 3 (bits 31..24) holds them.</summary>
     public enum SdCmd25Response { AddressOutOfRange = 0x80 }

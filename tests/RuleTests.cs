@@ -47,7 +47,7 @@ namespace Tests
                 return result;
             };
 
-            new SdBusSpeedChange(probe.Api, new SdParameters { ClockSpeed = SdClock.Mhz180Sdr200, DataMode = SdDataMode.Sdr }).Run();
+            new SdBusSpeedChange(probe.Api, new SdParameters { ClockSpeed = SdClock.Mhz180Sdr200, DataMode = SdDataMode.SDR }).Run();
 
             Assert.Equal(new uint[] { 2, 0x80FFFFF3 }, probe.Arguments(SdCommand.SwitchFunc));
             Assert.Equal(new uint[] { 0x0001, 0x0002, 0x0004, 0x0008, 0x2C10, 0x2C20, 0x2C40, 0x2C80, 0x1500 },
@@ -61,7 +61,7 @@ namespace Tests
         {
             var probe = SdApiProbe.Over("sdsa08g");
 
-            new SdBusSpeedChange(probe.Api, new SdParameters { ClockSpeed = clock, DataMode = SdDataMode.Sdr }).Run();
+            new SdBusSpeedChange(probe.Api, new SdParameters { ClockSpeed = clock, DataMode = SdDataMode.SDR }).Run();
             Assert.Equal(new uint[] { 2, argument }, probe.Arguments(SdCommand.SwitchFunc));
         }
 

@@ -412,7 +412,7 @@ namespace AlgoSdHc
             // One 8-byte ChipId entry: the manufacturer byte, then the 7 name bytes in the order
             // the ID check builds from the CID.
             ChipId = new Byte[] {0x03, 0x53, 0x44, 0x53, 0x41, 0x30, 0x38, 0x47 };
-            IoVoltage = SdVoltage.Voltage3_3V;
+            IoVoltage = SdVoltage.V3_3;
             DriverId     = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             PartNamesString = "SDSDQAF3-008G";              // , Can be a comma delimt list will be converted to Part Name List
             EnableCidUpdate = true; 

@@ -192,7 +192,7 @@ namespace Sd
                 {
                     // The idle command is sent five times with no response expected, before any
                     // voltage negotiation starts.
-                    _api.SendCommand(SdCommand.GoIdle, SdResponseType.None, false);
+                    _api.SendCommand(SdCommand.GoIdle, SdResponseType.NoResponse, false);
                 }
 
                 // Steps must stay in this order: operating conditions, CID, relative address, CSD,

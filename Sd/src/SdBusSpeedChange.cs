@@ -136,7 +136,7 @@ namespace Sd
 
             // Any other speed or mode leaves setArgument at zero, and the method then returns
             // without sending CMD6.
-            if (_parameters.DataMode == SdDataMode.Sdr)
+            if (_parameters.DataMode == SdDataMode.SDR)
             {
                 switch (_parameters.ClockSpeed)
                 {

@@ -32,10 +32,10 @@ namespace Sd
             Rca = 0;
             SdHc = false;
             Sd20 = false;
-            IoVoltage = SdVoltage.Volt33;
+            IoVoltage = SdVoltage.V3_3;
             BusyTimeoutMs = 500;
             InitTimeoutMs = 3000;
-            DataMode = SdDataMode.Sdr;
+            DataMode = SdDataMode.SDR;
             // The default targets the fastest mode, so SdBusSpeedChange runs tuning unless the
             // caller changes it.
             ClockSpeed = SdClock.Mhz180Sdr200;

@@ -116,7 +116,7 @@ namespace Sd
             if (_parameters.Simulate == false)
             {
                 // end trans
-                var response = _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdResponseType.R1B, false);
+                var response = _api.SendCommand(SdCommand.StopTrans, _parameters.Rca, SdResponseType.R1b, false);
                 if (response.Status != SdResponseStatus.Ok)
                 {
                     throw new ViperException(ErrorCodes.SdWriteError,
