@@ -30,7 +30,7 @@ namespace AlgoSdHc
         private SdPhy.ISdApi _api;
         private SdParameters _parms;
 
-        private bool _SkipEraseWhenReadJob;
+        private bool _skipEraseWhenReadJob;
 
         /// <summary>
         /// Enabled starts true, so the erase runs unless the host disables it or sends a read
@@ -79,10 +79,10 @@ namespace AlgoSdHc
             if (cmd == "algo_read" || cmd == "algo_lfm")
             {
                 result = "ok";
-                _SkipEraseWhenReadJob = true;
+                _skipEraseWhenReadJob = true;
             }
             else
-                _SkipEraseWhenReadJob = false;
+                _skipEraseWhenReadJob = false;
             return result;
         }
 
@@ -100,7 +100,7 @@ namespace AlgoSdHc
         /// </summary>
         public void Run()
         {
-            if (!_SkipEraseWhenReadJob)
+            if (!_skipEraseWhenReadJob)
             {
                 _parms.WriteCmd32StartEraseBlk(_api, 0);
                 _parms.WriteCmd33EndEraseBlk(_api, Convert.ToUInt32(_parms.NumUserPages - 1));
@@ -131,7 +131,6 @@ namespace AlgoSdHc
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private SdParameters _parms;
         private SdPhy.ISdApi _api;
-        private string _err;
 
         public SdHcIdCheckOperation(SdPhy.ISdApi api, SdParameters parms)
         {
@@ -256,7 +255,6 @@ namespace AlgoSdHc
         protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private SdParameters _parms;
         private SdPhy.ISdApi _api;
-        private string _err;
 
         public SdHcIdCheckCid(SdPhy.ISdApi api, SdParameters parms)
         {
@@ -503,15 +501,15 @@ namespace AlgoSdHc
         /// </summary>
         public override string CollectDeviceInfo()
         {
-            string CidString = "CID(127-0):";
+            string cidString = "CID(127-0):";
             for (Int32 i = 0; i < 16; i++)
-                CidString += (i != 15) ? string.Format("{0:X2}-", Parameters.Cid[15 - i]) : string.Format("{0:X2}", Parameters.Cid[15 - i]);
+                cidString += (i != 15) ? string.Format("{0:X2}-", Parameters.Cid[15 - i]) : string.Format("{0:X2}", Parameters.Cid[15 - i]);
 
-            string CsdString = "CSD(127-0):";
+            string csdString = "CSD(127-0):";
             for (Int32 i = 0; i < 16; i++)
-                CsdString += (i != 15) ? string.Format("{0:X2}-", Parameters.Csd[15 - i]) : string.Format("{0:X2}", Parameters.Csd[15 - i]);
+                csdString += (i != 15) ? string.Format("{0:X2}-", Parameters.Csd[15 - i]) : string.Format("{0:X2}", Parameters.Csd[15 - i]);
 
-            return (JsonConvert.SerializeObject(new { Version = 2, Cid = CidString, Csd = CsdString }));
+            return (JsonConvert.SerializeObject(new { Version = 2, Cid = cidString, Csd = csdString }));
         }
 
         /// <summary>

@@ -246,7 +246,7 @@ namespace Sd
             {
                 // List.Find returns null for a pin name that InterposerPinResources does not
                 // contain, so this list can hold null entries.
-                var contPins = new List<IPinResource>
+                return new List<IPinResource>
                                {
                                    InterposerPinResources.Find(p => p.PinName == "CLK"),
                                    InterposerPinResources.Find(p => p.PinName == "CMD"),
@@ -259,7 +259,6 @@ namespace Sd
                                    InterposerPinResources.Find(p => p.PinName == "DATA6"),
                                    InterposerPinResources.Find(p => p.PinName == "DATA7")
                                };
-                return contPins;
             }
         }
 

@@ -338,9 +338,9 @@ namespace Sd
             SdResponse response = _api.SendCommand(SdCommand.SendStatus, _parms.Rca, SdResponseType.R1, false);
             // The card state is in status bits 12 to 9. With byte 0 holding bits 7 to 0, these are
             // bits 4 to 1 of byte 1.
-            int state1 = (response.ResponseData[1] >> 1) & 0xF;
+            int state = (response.ResponseData[1] >> 1) & 0xF;
             Console.WriteLine("CMD13 Stat (31-0): {0:X} {1:X} {2:X} {3:X} - STATE: {4}", response.ResponseData[3],
-                              response.ResponseData[2], response.ResponseData[1], response.ResponseData[0], state1);
+                              response.ResponseData[2], response.ResponseData[1], response.ResponseData[0], state);
         }
 
         private void SelectCard()

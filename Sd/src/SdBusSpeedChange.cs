@@ -202,7 +202,7 @@ namespace Sd
         /// Picks the tap in 0..63 whose summed circular distance to all failing taps is greatest.
         /// Ties keep the lowest index. With no bad indices every total is 0, so 0 is returned.
         /// </summary>
-        internal static int MaxDistanceFromBadIndices(System.Collections.Generic.IEnumerable<int> badIndices)
+        internal static int MaxDistanceFromBadIndices(IEnumerable<int> badIndices)
         {
             int maxTotalDistance = int.MinValue;
             int maxIndex = -1;
@@ -265,13 +265,13 @@ namespace Sd
                 _api.ReadPageWithFifoNoCrc(ref buffer, false);
 
 
-                for (int page_index_dword = 0; page_index_dword < 64; page_index_dword++)
+                for (int byteIndex = 0; byteIndex < 64; byteIndex++)
                 {
                     // Check each bit
                     for (int offset = 0; offset < 8; offset++)
                     {
                         // found failing bit, next...
-                        if ((buffer[page_index_dword] & (1 << offset)) != (TuningBlock[page_index_dword] & (1 << offset)))
+                        if ((buffer[byteIndex] & (1 << offset)) != (TuningBlock[byteIndex] & (1 << offset)))
                         {
                             // Each index is recorded once per lane. The break leaves the bit loop
                             // after the first new failure in a byte, so later lanes in that byte

@@ -133,7 +133,7 @@ namespace Sd
         public void GetStatus(SdPhy.ISdApi api)
         {
             SdResponse response;
-            response = api.SendCommand((byte)SdCommand.SendStatus, Rca, SdResponseType.R1, false);
+            response = api.SendCommand(SdCommand.SendStatus, Rca, SdResponseType.R1, false);
             Logger.Info("   CMD13 Status = 0x{0:X8}", GetErrorCodeValue(response));
         }
 
@@ -144,7 +144,7 @@ namespace Sd
         {
             SdResponse response;
 
-            response = api.SendCommand((byte)SdCommand.CMD33_EraseWrBlkEnd, endEraseGroup, SdResponseType.R1, false);
+            response = api.SendCommand(SdCommand.CMD33_EraseWrBlkEnd, endEraseGroup, SdResponseType.R1, false);
             // A non-zero masked status bit or a non-Ok transport status both fail. The
             // non-short-circuit | evaluates both operands.
             if (((GetErrorCodeValue(response) & 0xFAD80000) != 0) |
@@ -162,7 +162,7 @@ namespace Sd
         public void WriteCmd32StartEraseBlk(SdPhy.ISdApi api, UInt32 startEraseGroup)
         {
             SdResponse response;
-            response = api.SendCommand((byte)SdCommand.CMD32_EraseWrBlkStart, startEraseGroup, SdResponseType.R1, false);
+            response = api.SendCommand(SdCommand.CMD32_EraseWrBlkStart, startEraseGroup, SdResponseType.R1, false);
             if (((GetErrorCodeValue(response) & 0xFAD80000) != 0) |
                 (response.Status != SdResponseStatus.Ok))
             {
@@ -179,7 +179,7 @@ namespace Sd
         {
             SdResponse response;
             // The last argument is true here, unlike the other erase commands.
-            response = api.SendCommand((byte)SdCommand.CMD38_Erase, argument, SdResponseType.R1b, true);
+            response = api.SendCommand(SdCommand.CMD38_Erase, argument, SdResponseType.R1b, true);
             // Erase uses a narrower error mask than CMD32/CMD33.
             if (((GetErrorCodeValue(response) & 0x2D88000) != 0) |
                 (response.Status != SdResponseStatus.Ok))

@@ -106,7 +106,7 @@ namespace Sd
                     response.ResponseData[1], response.ResponseData[0], startSliceIndex, startOffset);
 
                 // Address out of range?
-                if ((response.ResponseData[3] & 0x80) == 0x80)
+                if ((response.ResponseData[3] & (byte)SdCmd25Response.AddressOutOfRange) == (byte)SdCmd25Response.AddressOutOfRange)
                 {
                     throw new ViperException(ErrorCodes.SdReadError, 
                         String.Format("Page: {0} - ADDRESS_OUT_OF_RANGE", startOffset));

@@ -101,10 +101,9 @@ namespace Sd
             if (_parameters.Simulate == false)
             {
                 var response = _api.SendCommand(SdCommand.WriteMultBlock, address, SdResponseType.R1, false);
-                var result = response.ResponseData[3];
                 // Bit 7 of the fourth response byte is taken as the out-of-range flag; the address
                 // is reported and the range is not started.
-                if ((result & 0x80) == 0x80)
+                if ((response.ResponseData[3] & (byte)SdCmd25Response.AddressOutOfRange) == (byte)SdCmd25Response.AddressOutOfRange)
                 {
                     throw new ViperException(ErrorCodes.OperationFailed, string.Format("Page: {0} - ADDRESS_OUT_OF_RANGE", address));
                 }
